@@ -27,7 +27,7 @@ internal static class Ui
 
     /// <summary>Copies with confirmation, and never leaves a tool silent when another process
     /// holds the clipboard at that moment.</summary>
-    public static void Copy(string text)
+    public static void Copy(string? text)
     {
         // Nothing to copy, so the clipboard is left as it is and no confirmation is shown.
         if (string.IsNullOrEmpty(text))

@@ -99,3 +99,6 @@ public static partial class JsonTools
 /// <param name="Kind">이 조각의 꼴</param>
 /// <param name="Text">본문에서 떠 온 글</param>
 public readonly record struct JsonToken(JsonTokenKind Kind, string Text);
+
+/// <summary>[JsonToken] 의 꼴</summary>
+public enum JsonTokenKind { Text, PropertyName, String, Number, Literal, Punctuation }

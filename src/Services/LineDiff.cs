@@ -227,3 +227,6 @@ public static class LineDiff
 /// <param name="RightLine">오른쪽 텍스트의 1부터 센 줄 번호. 지워진 줄이면 0</param>
 /// <param name="Text">줄의 본문</param>
 public readonly record struct DiffRow(DiffKind Kind, int LeftLine, int RightLine, string Text);
+
+/// <summary>차이 행의 종류</summary>
+public enum DiffKind { Equal, Added, Removed }

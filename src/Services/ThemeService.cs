@@ -79,6 +79,10 @@ public static class ThemeService
         SetBrush(res, "JsonNumberBrush", p.IsDark ? Rgb(0xB5CEA8) : Rgb(0x098658));
         SetBrush(res, "JsonBooleanBrush", p.IsDark ? Rgb(0x569CD6) : Rgb(0x0000FF));
         SetBrush(res, "JsonPunctuationBrush", p.TextMuted);
+        // JWT 의 세 조각도 같은 식으로 모드마다 고정된 색을 쓴다
+        SetBrush(res, "JwtHeaderBrush", p.IsDark ? Rgb(0xFF6B9A) : Rgb(0xC2185B));
+        SetBrush(res, "JwtPayloadBrush", p.IsDark ? Rgb(0xD18CFF) : Rgb(0x7B1FA2));
+        SetBrush(res, "JwtSignatureBrush", p.IsDark ? Rgb(0x4FC3F7) : Rgb(0x0277BD));
         // 글자색이 아니라 배경색을 쓰므로 팔레트의 상태색을 반투명하게 바른다
         SetBrush(res, "DiffAddBrush", WithAlpha(p.Success, p.IsDark ? (byte)0x33 : (byte)0x26));
         SetBrush(res, "DiffDelBrush", WithAlpha(p.Danger, p.IsDark ? (byte)0x33 : (byte)0x26));
@@ -111,7 +115,7 @@ public static class ThemeService
     private static Color WithAlpha(Color c, byte alpha) => Color.FromArgb(alpha, c.R, c.G, c.B);
 
     /// <summary>24비트 RGB 값 → 색.</summary>
-    private static Color Rgb(int rgb) => Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
+    internal static Color Rgb(int rgb) => Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
 }
 
 public sealed record ThemeOption(string Key, string Label, string Description, ThemePalette Palette);

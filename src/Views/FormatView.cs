@@ -108,4 +108,11 @@ namespace FensaTia.Views
             Ui.Copy(OutputText.Text);
         }
     }
+
+    /// <summary>FormatView 한 벌이 다루는 문서 형식.</summary>
+    public enum FormatKind
+    {
+        Json,
+        Xml
+    }
 }

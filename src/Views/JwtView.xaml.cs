@@ -226,7 +226,7 @@ public partial class JwtView : UserControl
         {
             var brush = token.Kind switch
             {
-                JsonTokenKind.Property => "JsonPropertyBrush",
+                JsonTokenKind.PropertyName => "JsonPropertyBrush",
                 JsonTokenKind.String => "JsonStringBrush",
                 JsonTokenKind.Number => "JsonNumberBrush",
                 JsonTokenKind.Literal => "JsonBooleanBrush",

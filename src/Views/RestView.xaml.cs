@@ -7,6 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using FensaTia.Infrastructure;
+using FensaTia.Models;
 using FensaTia.Services;
 
 namespace FensaTia.Views;
