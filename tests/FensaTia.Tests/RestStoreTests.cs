@@ -15,7 +15,7 @@ public class RestStoreTests
             File.Delete(file);
     }
 
-    [Fact]
+    [DataFolderFact]
     public void SavedRequestsLoadBackWithTheirRows()
     {
         SavedRequest[] saved =
@@ -39,7 +39,7 @@ public class RestStoreTests
         Assert.Equal(("page", "2", true), (request.Params[0].Key, request.Params[0].Value, request.Params[0].Enabled));
     }
 
-    [Fact]
+    [DataFolderFact]
     public void BrokenFileIsMovedAsideAndSavingStillWorks()
     {
         Directory.CreateDirectory(AppSettings.DataFolder);

@@ -18,3 +18,16 @@ internal static class TempDataFolder
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
     }
 }
+
+/// <summary>
+/// A test that writes through AppSettings.DataFolder. On Windows that folder follows %APPDATA%,
+/// which the test run can't move, so such tests are skipped there rather than touch the user's files.
+/// </summary>
+internal sealed class DataFolderFactAttribute : FactAttribute
+{
+    public DataFolderFactAttribute()
+    {
+        if (OperatingSystem.IsWindows())
+            Skip = "Windows에서는 데이터 폴더(%APPDATA%)를 임시 폴더로 옮길 수 없습니다.";
+    }
+}
