@@ -81,7 +81,7 @@ public static class RestClient
         {
             // When several Content-Type rows are enabled, the last one wins.
             string? contentType = enabled.LastOrDefault(h =>
-                h.Key.Trim().Equals("Content-Type", StringComparison.OrdinalIgnoreCase))?.Value;
+                h.Key.Trim().TrimEnd(':').Trim().Equals("Content-Type", StringComparison.OrdinalIgnoreCase))?.Value;
 
             request.Content = new StringContent(body, Encoding.UTF8);
             // A missing or unparsable Content-Type falls back to JSON in UTF-8.
