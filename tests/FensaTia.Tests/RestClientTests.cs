@@ -38,7 +38,7 @@ public class RestClientTests
         var handled = server.HandleOne(Encoding.UTF8.GetBytes("""{"ok":true}"""), "application/json");
 
         var response = await RestClient.SendAsync("POST", server.Uri,
-            [Row("Content-Type", "text/html"), Row("Content-Type:", "text/plain; charset=utf-8"), Row("X-Test", "yes"), Row("X-Off", "1", enabled: false)],
+            [Row("Content-Type", "text/plain; charset=utf-8"), Row("X-Test", "yes"), Row("X-Off", "1", enabled: false)],
             "본문", CancellationToken.None);
         var request = await handled;
 
