@@ -71,7 +71,7 @@ internal static class ClipboardImage
             return fromPng ?? fromDib;
 
         // Otherwise whatever bitmap WPF itself can make of the clipboard.
-        return Clipboard.ContainsImage() && Clipboard.GetImage() is { } image2 ? ToFrozenCopy(image2) : null;
+        return Clipboard.ContainsImage() && Clipboard.GetImage() is { } bitmap ? ToFrozenCopy(bitmap) : null;
     }
 
     /// <summary>
@@ -149,15 +149,15 @@ internal static class ClipboardImage
         {
             // Bottom-up rows are read in reverse, so row 0 of the output is always the top of the
             // image.
-            int source2 = offset + (bottomUp ? absoluteHeight - 1 - row : row) * sourceStride;
+            int sourceRow = offset + (bottomUp ? absoluteHeight - 1 - row : row) * sourceStride;
             int target = row * targetStride;
             for (int column = 0; column < width; column++)
             {
                 // Only blue, green and red are copied; the fourth byte stays zero, which Bgr32
                 // ignores.
-                pixels[target + column * 4] = data[source2 + column * sourceBytes];
-                pixels[target + column * 4 + 1] = data[source2 + column * sourceBytes + 1];
-                pixels[target + column * 4 + 2] = data[source2 + column * sourceBytes + 2];
+                pixels[target + column * 4] = data[sourceRow + column * sourceBytes];
+                pixels[target + column * 4 + 1] = data[sourceRow + column * sourceBytes + 1];
+                pixels[target + column * 4 + 2] = data[sourceRow + column * sourceBytes + 2];
             }
         }
         BitmapSource frozen = BitmapSource.Create(width, absoluteHeight, 96, 96,

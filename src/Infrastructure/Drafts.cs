@@ -82,13 +82,13 @@ internal static class Drafts
     {
         // Eight hundred milliseconds of quiet after the last change before saving, so typing does
         // not write the file on every key.
-        Debouncer save2 = new(800, save);
+        Debouncer debouncer = new(800, save);
         // Routed handlers on the view catch events from every child control, including ones added
         // after this call.
-        view.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => save2.Kick()));
-        view.AddHandler(System.Windows.Controls.Primitives.ToggleButton.CheckedEvent, new RoutedEventHandler((_, _) => save2.Kick()));
-        view.AddHandler(System.Windows.Controls.Primitives.ToggleButton.UncheckedEvent, new RoutedEventHandler((_, _) => save2.Kick()));
-        view.AddHandler(ComboBox.SelectionChangedEvent, new SelectionChangedEventHandler((_, _) => save2.Kick()));
+        view.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => debouncer.Kick()));
+        view.AddHandler(System.Windows.Controls.Primitives.ToggleButton.CheckedEvent, new RoutedEventHandler((_, _) => debouncer.Kick()));
+        view.AddHandler(System.Windows.Controls.Primitives.ToggleButton.UncheckedEvent, new RoutedEventHandler((_, _) => debouncer.Kick()));
+        view.AddHandler(ComboBox.SelectionChangedEvent, new SelectionChangedEventHandler((_, _) => debouncer.Kick()));
     }
 
     public static void Save()

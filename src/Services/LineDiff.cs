@@ -150,12 +150,12 @@ public static class LineDiff
         string[] a, int aStart, int aEnd,
         string[] b, int bStart, int bEnd)
     {
-        var countA = new Dictionary<string, int>(aEnd - aStart);
+        var positionA = new Dictionary<string, int>(aEnd - aStart);
         for (var i = aStart; i < aEnd; i++)
         {
             // A value of -1 marks a line that appears more than once; otherwise the value is its
             // only index.
-            countA[a[i]] = countA.ContainsKey(a[i]) ? -1 : i;
+            positionA[a[i]] = positionA.ContainsKey(a[i]) ? -1 : i;
         }
 
         var positionB = new Dictionary<string, int>(bEnd - bStart);
@@ -170,7 +170,7 @@ public static class LineDiff
         {
             // Matching index i confirms the line occurs once on the left, and j >= 0 confirms it
             // occurs once on the right.
-            if (countA[a[i]] == i && positionB.TryGetValue(a[i], out var j) && j >= 0)
+            if (positionA[a[i]] == i && positionB.TryGetValue(a[i], out var j) && j >= 0)
             {
                 pairs.Add((i, j));
             }
