@@ -161,7 +161,7 @@ internal static class ClipboardImage
             }
         }
         BitmapSource frozen = BitmapSource.Create(width, absoluteHeight, 96, 96,
-            System.Windows.Media.PixelFormats.Bgr32, null, pixels, targetStride);
+            PixelFormats.Bgr32, null, pixels, targetStride);
         frozen.Freeze();
         return frozen;
     }

@@ -45,7 +45,7 @@ internal static class Drafts
                 case RichTextBox editor:
                     new TextRange(editor.Document.ContentStart, editor.Document.ContentEnd).Text = value;
                     break;
-                case System.Windows.Controls.Primitives.ToggleButton toggle:
+                case ToggleButton toggle:
                     // Matches the exact string that Capture writes with bool.ToString.
                     toggle.IsChecked = value == bool.TrueString;
                     break;
@@ -70,7 +70,7 @@ internal static class Drafts
             {
                 TextBox textBox => textBox.Text,
                 RichTextBox editor => new TextRange(editor.Document.ContentStart, editor.Document.ContentEnd).Text.TrimEnd(),
-                System.Windows.Controls.Primitives.ToggleButton toggle => (toggle.IsChecked ?? false).ToString(),
+                ToggleButton toggle => (toggle.IsChecked ?? false).ToString(),
                 ComboBox comboBox => comboBox.SelectedIndex.ToString(),
                 _ => ""
             };
@@ -86,8 +86,8 @@ internal static class Drafts
         // Routed handlers on the view catch events from every child control, including ones added
         // after this call.
         view.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => debouncer.Kick()));
-        view.AddHandler(System.Windows.Controls.Primitives.ToggleButton.CheckedEvent, new RoutedEventHandler((_, _) => debouncer.Kick()));
-        view.AddHandler(System.Windows.Controls.Primitives.ToggleButton.UncheckedEvent, new RoutedEventHandler((_, _) => debouncer.Kick()));
+        view.AddHandler(ToggleButton.CheckedEvent, new RoutedEventHandler((_, _) => debouncer.Kick()));
+        view.AddHandler(ToggleButton.UncheckedEvent, new RoutedEventHandler((_, _) => debouncer.Kick()));
         view.AddHandler(ComboBox.SelectionChangedEvent, new SelectionChangedEventHandler((_, _) => debouncer.Kick()));
     }
 
@@ -120,7 +120,7 @@ internal static class Drafts
         foreach (DependencyObject child in LogicalTreeHelper.GetChildren(node).OfType<DependencyObject>())
         {
             if (child is FrameworkElement { Name.Length: > 0 } element &&
-                element is TextBoxBase { IsReadOnly: false } or System.Windows.Controls.Primitives.ToggleButton or ComboBox)
+                element is TextBoxBase { IsReadOnly: false } or ToggleButton or ComboBox)
                 yield return element;
             // Recursion keeps going into every element, so controls nested inside a matched one
             // are reached too.

@@ -199,10 +199,10 @@ public partial class OcrView
         }
     }
 
-    private async void Paste_Click(object sender, System.Windows.RoutedEventArgs e)
+    private async void Paste_Click(object sender, RoutedEventArgs e)
         => await PasteAsync();
 
-    private async void Open_Click(object sender, System.Windows.RoutedEventArgs e)
+    private async void Open_Click(object sender, RoutedEventArgs e)
     {
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
@@ -217,7 +217,7 @@ public partial class OcrView
         }
     }
 
-    private void Clear_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void Clear_Click(object sender, RoutedEventArgs e)
     {
         // Invalidates any extraction in flight so its result cannot refill the cleared view.
         _runVersion++;   // 돌던 추출은 무시한다
@@ -232,7 +232,7 @@ public partial class OcrView
 
     private bool _busy;
 
-    private void ResultText_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    private void ResultText_TextChanged(object sender, TextChangedEventArgs e)
     {
         // An empty box leaves the status as set, so Clear's empty status and the failure message
         // stay.
@@ -242,6 +242,6 @@ public partial class OcrView
         }
     }
 
-    private void Copy_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void Copy_Click(object sender, RoutedEventArgs e)
         => Ui.Copy(ResultText.Text);
 }

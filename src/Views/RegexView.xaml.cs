@@ -35,7 +35,7 @@ public partial class RegexView
         IsVisibleChanged += (_, _) => QueueMarks();
     }
 
-    private void Input_Changed(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    private void Input_Changed(object sender, TextChangedEventArgs e)
     {
         InputMeta.Text = Ui.Stats(InputText.Text);
 
@@ -46,7 +46,7 @@ public partial class RegexView
     }
 
     // 초기화 중 불리는 체크 변경은 건너뛴다.
-    private void Option_Changed(object sender, System.Windows.RoutedEventArgs e)
+    private void Option_Changed(object sender, RoutedEventArgs e)
     {
         if (IsInitialized)
         {
@@ -116,11 +116,11 @@ public partial class RegexView
     /// Scrolling redraws immediately rather than queueing, so marks track the text without a frame
     /// of lag.
     /// </summary>
-    private void InputText_ScrollChanged(object sender, System.Windows.Controls.ScrollChangedEventArgs e)
+    private void InputText_ScrollChanged(object sender, ScrollChangedEventArgs e)
         => DrawMarks();
 
     // 창 폭이 바뀌면 한 줄의 걸침도 달라진다.
-    private void InputText_SizeChanged(object sender, System.Windows.SizeChangedEventArgs e)
+    private void InputText_SizeChanged(object sender, SizeChangedEventArgs e)
         => QueueMarks();
 
     private void QueueMarks()
@@ -227,7 +227,7 @@ public partial class RegexView
         }
     }
 
-    private void CopyValue_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void CopyValue_Click(object sender, RoutedEventArgs e)
     {
         if (MatchList.SelectedItem is RegexMatchRow row)
         {
@@ -235,7 +235,7 @@ public partial class RegexView
         }
     }
 
-    private void Paste_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void Paste_Click(object sender, RoutedEventArgs e)
     {
         if (Ui.PasteText() is { } text)
         {
@@ -243,7 +243,7 @@ public partial class RegexView
         }
     }
 
-    private void Clear_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void Clear_Click(object sender, RoutedEventArgs e)
     {
         PatternText.Clear();
         InputText.Clear();

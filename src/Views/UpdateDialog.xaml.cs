@@ -59,7 +59,7 @@ internal partial class UpdateDialog : Window
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
             or IOException or UnauthorizedAccessException or InvalidDataException
-            or System.ComponentModel.Win32Exception)
+            or Win32Exception)
         {
             _busy = false;
             ProgressLabel.Text = "업데이트하지 못했습니다: " + ex.Message;
