@@ -271,7 +271,7 @@ public partial class RestView : UserControl
 
     // 응답이 수십 MB라도 TextBox에 그대로 넣으면 창이 멈춥니다. 표시만 잘라 두고 복사는
     // _response의 전체 본문으로 하며, 잘린 사실은 본문 아래에 적어 둡니다.
-    private const int ShowLimit = 1_000_000;
+    private const int ShowLimit = RestClient.MaxShownChars;
 
     private void ShowBody(string body)
     {
