@@ -71,8 +71,6 @@ public static class RestClient
     public static async Task<RestResponse> SendAsync(string method, Uri uri, IEnumerable<KeyValueRow> headers, string body, CancellationToken cancel)
     {
         using var request = new HttpRequestMessage(new HttpMethod(method), uri);
-        Stopwatch watch;
-        HttpResponseMessage response;
         KeyValueRow[] enabled =
             [.. headers.Where(h => h.Enabled && h.Key.Trim().Length > 0)];
 
@@ -110,9 +108,9 @@ public static class RestClient
         }
 
         // Timing starts after the request is built and stops once the whole body has been read.
-        watch = Stopwatch.StartNew();
-        response = await Http.SendAsync(request, HttpCompletionOption.ResponseContentRead, cancel)
-                             .ConfigureAwait(false);
+        Stopwatch watch = Stopwatch.StartNew();
+        HttpResponseMessage response = await Http.SendAsync(request, HttpCompletionOption.ResponseContentRead, cancel)
+                                                 .ConfigureAwait(false);
 
         using (response)
         {
