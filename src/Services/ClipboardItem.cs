@@ -55,7 +55,7 @@ public sealed class ClipboardItem : INotifyPropertyChanged
         {
             // Uses local time, matching how CopiedAt is always stamped.
             var age = DateTime.Now - CopiedAt;
-            var when = age < TimeSpan.FromMinutes(1L) ? "방금 전" :
+            var when = age < TimeSpan.FromMinutes(1) ? "방금 전" :
                        age < TimeSpan.FromHours(1) ? $"{(int)age.TotalMinutes}분 전" :
                        age < TimeSpan.FromDays(1) ? $"{(int)age.TotalHours}시간 전" :
                        age < TimeSpan.FromDays(2) ? "어제" : $"{(int)age.TotalDays}일 전";

@@ -23,7 +23,7 @@ namespace FensaTia.Views
                 {
                     foreach (ClipboardItem item in ClipboardHistory.Items)
                     {
-                        // Meta seems to hold a relative time, so it is recomputed for every item
+                        // Meta holds a relative time, so it is recomputed for every item
                         // whenever the view becomes visible again.
                         item.RefreshMeta();
                     }
